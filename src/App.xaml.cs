@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace RenvaZa.Setup;
+
+public partial class App : Application
+{
+}
