@@ -84,7 +84,7 @@ public static class InstallMessages
     /// <summary>
     /// The file name and size of an InstallFiles action data line; null for any other line.
     /// </summary>
-    public static (string, long)? CopiedFile(string actionData)
+    public static (string Name, long Bytes)? CopiedFile(string actionData)
     {
         var m = CopiedLine.Match(actionData ?? "");
         if (!m.Success) return null;

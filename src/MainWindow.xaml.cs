@@ -644,13 +644,13 @@ public partial class MainWindow : Window
         if (InstallMessages.CopiedFile(message) is not { } copied) return;
         StatusLine.Inlines.Clear();
         StatusLine.Inlines.Add("Copying ");
-        StatusLine.Inlines.Add(new Run(copied.Item1)
+        StatusLine.Inlines.Add(new Run(copied.Name)
         {
             FontWeight = FontWeights.SemiBold,
             Foreground = (Brush)FindResource("WInk"),
         });
-        StatusLine.Inlines.Add(" · " + InstallMessages.Size(copied.Item2));
-        Log("Copied " + copied.Item1 + " (" + InstallMessages.Size(copied.Item2) + ")");
+        StatusLine.Inlines.Add(" · " + InstallMessages.Size(copied.Bytes));
+        Log("Copied " + copied.Name + " (" + InstallMessages.Size(copied.Bytes) + ")");
     }
 
     void OnInfo(string message)
