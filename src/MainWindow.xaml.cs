@@ -14,7 +14,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shell;
 using Microsoft.Win32;
 using WinForms = System.Windows.Forms;
-using WinMedia = System.Windows.Media;
 using WinShapes = System.Windows.Shapes;
 
 namespace RenvaZa.Setup;
@@ -254,9 +253,9 @@ public partial class MainWindow : Window
 
         // The new pane rises and fades in.
         pane.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(280)));
-        var t = new WinMedia.TranslateTransform();
+        var t = new TranslateTransform();
         pane.RenderTransform = t;
-        t.BeginAnimation(WinMedia.TranslateTransform.YProperty,
+        t.BeginAnimation(TranslateTransform.YProperty,
             new DoubleAnimation(5, 0, TimeSpan.FromMilliseconds(280))
                 { EasingFunction = new QuadraticEase() });
     }
