@@ -315,7 +315,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // ------------------------------------------------------------------ pane 2
+    // ------------------------------------------------------------ install type
 
     void OnCustomize(object sender, RoutedEventArgs e)
     {
