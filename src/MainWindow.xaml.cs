@@ -708,9 +708,9 @@ public partial class MainWindow : Window
         RailVersion.Text = "Version " + _msi.InstalledVersion;
         CardRepair.Visibility = canRepair ? Visibility.Visible : Visibility.Collapsed;
         MaintTitle.Text = canRepair ? "RenvaZa is already installed" : "Remove RenvaZa";
-        MaintSub.Text = (canRepair
+        MaintSub.Text = canRepair
             ? "Version " + _msi.InstalledVersion + " is on this computer. What do you want to do?"
-            : "Version " + _msi.InstalledVersion + " is on this computer.");
+            : "Version " + _msi.InstalledVersion + " is on this computer.";
         MaintNote.Text = note ?? "";
         MaintNote.Visibility = note is null ? Visibility.Collapsed : Visibility.Visible;
         // Repair is the default when it is possible.
